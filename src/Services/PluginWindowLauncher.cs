@@ -34,6 +34,8 @@ public sealed class PluginWindowLauncher
         var pluginId = loaded.Manifest.Id;
         if (_openWindows.TryGetValue(pluginId, out var existing) && existing.IsVisible)
         {
+            // The copy loaded for this second open is not needed: it is released, not leaked.
+            loaded.Dispose();
             existing.Activate();
             existing.BringIntoView();
             return;

@@ -199,6 +199,8 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    public void CloseAllPluginWindows() => _windowLauncher.CloseAll();
+
     public void ClearSelection()
     {
         SelectedTool = null;

@@ -74,9 +74,9 @@ public partial class ToolItemViewModel : ObservableObject
     /// With preferExisting, each field keeps its current value unless it is empty, and blank
     /// manifest values never overwrite anything. Without it, the model tags are always replaced,
     /// even by an empty list, while notes and description still change only when the manifest has
-    /// text.
+    /// text. Release notes are copied only with includeReleaseNotes.
     /// </summary>
-    public void ApplyManifestMeta(PluginManifest manifest, bool preferExisting = false)
+    public void ApplyManifestMeta(PluginManifest manifest, bool preferExisting = false, bool includeReleaseNotes = false)
     {
         if (!preferExisting || ApplicableModelTags.Count == 0)
         {
@@ -87,7 +87,7 @@ public partial class ToolItemViewModel : ObservableObject
                 SetApplicableModelTags(tags);
         }
 
-        if (!preferExisting || string.IsNullOrWhiteSpace(ReleaseNotes))
+        if (includeReleaseNotes && (!preferExisting || string.IsNullOrWhiteSpace(ReleaseNotes)))
         {
             if (!string.IsNullOrWhiteSpace(manifest.ReleaseNotes))
                 ReleaseNotes = manifest.ReleaseNotes.Trim();

@@ -1,0 +1,8 @@
+namespace PririRel.PluginAbstractions;
+
+public enum PluginKind
+{
+    Embedded,
+    ExternalProcess,
+    ManifestOnly,
+}
