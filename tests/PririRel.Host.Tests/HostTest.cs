@@ -41,7 +41,7 @@ public abstract class HostTest : IDisposable
         WriteSettings(Path.Combine(Work, "missing-catalog.json"), "http://127.0.0.1:9/version.json");
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Clean();
         Directory.Delete(Work, recursive: true);
