@@ -6,7 +6,7 @@ using PririRel.PluginAbstractions;
 
 namespace SamplePlugin;
 
-public sealed class SamplePlugin : IToolPlugin, IDisposable
+public sealed class SamplePlugin : IToolPlugin
 {
     private IPluginHost? _host;
     private string _dataFile = "";
@@ -35,6 +35,4 @@ public sealed class SamplePlugin : IToolPlugin, IDisposable
             new TextBlock { Text = "数据文件: " + _dataFile },
         },
     };
-
-    public void Dispose() => _host?.Log("示例插件已关闭");
 }
