@@ -51,7 +51,9 @@ public sealed class ExternalProcessLauncher
         if (proc == null)
             throw new InvalidOperationException("启动进程失败");
 
-        // Overwrites any earlier, already exited process for the same id.
+        // Disposes and replaces any earlier, already exited process for the same id.
+        if (_running.TryGetValue(m.Id, out var previous))
+            previous.Dispose();
         _running[m.Id] = proc;
     }
 }

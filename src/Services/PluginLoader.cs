@@ -11,6 +11,7 @@ public sealed class PluginLoader(IPluginHost host)
         if (manifest.Kind == PluginKind.ManifestOnly)
             return new LoadedPlugin(entry, null, null, null);
 
+        PluginLoadContext? context = null;
         try
         {
             if (string.IsNullOrWhiteSpace(manifest.EntryAssembly) || string.IsNullOrWhiteSpace(manifest.EntryType))
@@ -27,7 +28,7 @@ public sealed class PluginLoader(IPluginHost host)
             if (!File.Exists(assemblyPath))
                 return new LoadedPlugin(entry, null, null, $"找不到入口程序集: {manifest.EntryAssembly}");
 
-            var context = new PluginLoadContext(assemblyPath);
+            context = new PluginLoadContext(assemblyPath);
             var assembly = context.LoadFromAssemblyPath(assemblyPath);
             var type = assembly.GetType(manifest.EntryType!, throwOnError: false)
                        ?? assembly.GetTypes().FirstOrDefault(t =>
@@ -49,19 +50,19 @@ public sealed class PluginLoader(IPluginHost host)
         catch (ReflectionTypeLoadException ex)
         {
             var details = string.Join("; ", ex.LoaderExceptions.Select(e => e?.Message).Where(m => m != null));
-            return new LoadedPlugin(entry, null, null, $"加载失败: {ex.Message} {details}");
+            return Fail(entry, context, $"加载失败: {ex.Message} {details}");
         }
         catch (Exception ex)
         {
-            return new LoadedPlugin(entry, null, null, $"加载失败: {ex.Message}");
+            return Fail(entry, context, $"加载失败: {ex.Message}");
         }
     }
 
-    private static LoadedPlugin Fail(LocalPluginEntry entry, PluginLoadContext context, string error)
+    private static LoadedPlugin Fail(LocalPluginEntry entry, PluginLoadContext? context, string error)
     {
         try
         {
-            context.Unload();
+            context?.Unload();
         }
         catch
         {
