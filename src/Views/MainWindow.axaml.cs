@@ -1,24 +1,16 @@
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Windows.Input;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Input;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PririRel.Host.ViewModels;
 
 namespace PririRel.Host.Views;
 
-public class MainWindow : Window
+public partial class MainWindow : Window
 {
     private const double MinTileWidth = 280;
     private const double TileHeight = 88;
     private const double ItemMarginH = 8;
-    internal TextBox SearchBox;
-    internal Border ToolsHost;
-    internal ListBox ToolList;
     private double _tileWidth = MinTileWidth;
 
     public MainWindow()
@@ -254,16 +246,5 @@ public class MainWindow : Window
         {
             vm.UpdateToolColumns(actualWidth);
         }
-    }
-
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-            if (loadXaml) {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
-     SearchBox = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBox>("SearchBox") as global::Avalonia.Controls.TextBox;
-     ToolsHost = this.FindNameScope()?.Find<global::Avalonia.Controls.Border>("ToolsHost") as global::Avalonia.Controls.Border;
-     ToolList = this.FindNameScope()?.Find<global::Avalonia.Controls.ListBox>("ToolList") as global::Avalonia.Controls.ListBox;
     }
 }
