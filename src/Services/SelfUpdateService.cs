@@ -1,15 +1,14 @@
-using System;
+using System.Diagnostics;
 using System.Text.Json;
-using System.Threading.Tasks;
 
 namespace PririRel.Host.Services;
 
 public sealed class SelfUpdateService
 {
-    private readonly System.Net.Http.HttpClient _http;
+    private readonly HttpClient _http;
     private readonly string _versionUrl;
 
-    public SelfUpdateService(System.Net.Http.HttpClient http, string versionUrl)
+    public SelfUpdateService(HttpClient http, string versionUrl)
     {
         _http = http;
         _versionUrl = versionUrl;
@@ -27,9 +26,9 @@ public sealed class SelfUpdateService
         try
         {
             var stamp = AppPaths.UpdateStampPath;
-            if (System.IO.File.Exists(stamp))
+            if (File.Exists(stamp))
             {
-                var last = System.IO.File.ReadAllText(stamp).Trim();
+                var last = File.ReadAllText(stamp).Trim();
                 // The stamp holds yyyy-MM-dd. A date of today or later, including a future date,
                 // skips the check.
                 if (DateTime.TryParse(last, out var d) && d.Date >= DateTime.Today)
@@ -46,7 +45,7 @@ public sealed class SelfUpdateService
 
     private void MarkCheckedToday()
     {
-        try { System.IO.File.WriteAllText(AppPaths.UpdateStampPath, DateTime.Today.ToString("yyyy-MM-dd")); }
+        try { File.WriteAllText(AppPaths.UpdateStampPath, DateTime.Today.ToString("yyyy-MM-dd")); }
         catch { }
     }
 
@@ -104,7 +103,7 @@ public sealed class SelfUpdateService
         {
             // Only absolute http or https links reach this point. UseShellExecute lets the OS open
             // the link in the default browser.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
