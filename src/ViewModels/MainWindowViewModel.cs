@@ -44,7 +44,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private bool _isBusy;
 
     [ObservableProperty]
-    private string _welcomeTitle = "ZENNEMEX Tools Box";
+    private string _welcomeTitle = HostInfo.ProductDisplayName;
 
     [ObservableProperty]
     private string _hostVersion = HostInfo.Version;
@@ -85,7 +85,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private string CatalogUrl =>
         !string.IsNullOrWhiteSpace(_settings.CatalogUrl)
             ? _settings.CatalogUrl.Trim()
-            : "https://updates.example/app/pririrel/catalog.json";
+            : HostSettings.DefaultCatalogUrl;
 
     private List<ToolItemViewModel> _allTools = new();
 
