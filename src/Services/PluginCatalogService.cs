@@ -127,8 +127,7 @@ public sealed class PluginCatalogService(HttpClient http, LocalPluginStore store
             if (!IsValidPluginId(manifest.Id))
                 return PackageInstallResult.Invalid("插件清单无效：id 不能包含路径。");
 
-            var pluginId = manifest.Id;
-            var installDir = store.GetInstallDirectory(pluginId);
+            var installDir = store.GetInstallDirectory(manifest.Id);
             if (Directory.Exists(installDir))
                 Directory.Delete(installDir, recursive: true);
 

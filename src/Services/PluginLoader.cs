@@ -17,7 +17,7 @@ public sealed class PluginLoader(IPluginHost host)
             if (string.IsNullOrWhiteSpace(manifest.EntryAssembly) || string.IsNullOrWhiteSpace(manifest.EntryType))
                 return new LoadedPlugin(entry, null, null, "Embedded 插件缺少 entryAssembly / entryType");
 
-            var assemblyPath = Path.GetFullPath(Path.Combine(entry.Directory, manifest.EntryAssembly!));
+            var assemblyPath = Path.GetFullPath(Path.Combine(entry.Directory, manifest.EntryAssembly));
             if (!File.Exists(assemblyPath) && !assemblyPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
             {
                 var dll = assemblyPath + ".dll";
@@ -30,7 +30,7 @@ public sealed class PluginLoader(IPluginHost host)
 
             context = new PluginLoadContext(assemblyPath);
             var assembly = context.LoadFromAssemblyPath(assemblyPath);
-            var type = assembly.GetType(manifest.EntryType!, throwOnError: false)
+            var type = assembly.GetType(manifest.EntryType, throwOnError: false)
                        ?? assembly.GetTypes().FirstOrDefault(t =>
                            t.FullName == manifest.EntryType || t.Name == manifest.EntryType);
 

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -282,9 +281,9 @@ public partial class MainWindowViewModel : ViewModelBase
             StatusMessage = sameVersion
                 ? "版本相同（" + remote.Version + "），重新下载并覆盖安装…"
                 : "正在安装/更新 " + remote.Name + "…";
-            // The default token means this cannot be cancelled. Only the HttpClient timeout limits
+            // No token is passed, so this cannot be cancelled. Only the HttpClient timeout limits
             // a stalled download.
-            await _catalog.InstallAsync(remote, progress, default(CancellationToken));
+            await _catalog.InstallAsync(remote, progress);
             ReloadLocal();
             // Prefer the instance in the visible Tools list. If the search filter hides it, fall
             // back to _allTools, so SelectedTool can hold an item that is not shown.
@@ -359,7 +358,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             IsBusy = true;
             var progress = new Progress<string>(msg => StatusMessage = msg);
-            var result = await _catalog.TryInstallFromPackageAsync(localPath, progress, default(CancellationToken));
+            var result = await _catalog.TryInstallFromPackageAsync(localPath, progress);
             if (!result.Success)
             {
                 StatusMessage = result.Message;
@@ -684,7 +683,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private async Task CheckCatalogAsync()
     {
-        var catalog = await _catalog.FetchCatalogAsync(CatalogUrl, default(CancellationToken));
+        var catalog = await _catalog.FetchCatalogAsync(CatalogUrl);
         // Entries with blank ids are dropped. Duplicates collapse to the first occurrence ignoring
         // case, so of "abc" and "ABC" only the earlier one is kept.
         var remoteById = catalog.Plugins
@@ -827,8 +826,7 @@ public partial class MainWindowViewModel : ViewModelBase
             return "";
         }
 
-        var chars = text.Where(c => !char.IsWhiteSpace(c)).ToArray();
-        return new string(chars);
+        return new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray());
     }
 
     private static string BuildDetail(ToolItemViewModel? tool)
